@@ -14,6 +14,9 @@ namespace FenbeTia.Services;
 /// </remarks>
 public sealed class ScannerService : IScannerService
 {
+    /// <summary>WIA names JPEG by this format GUID, not by its MIME type.</summary>
+    private const string WiaJpegFormatId = "{B96B3CAE-0728-11D3-9D7B-0000F81EF32E}";
+
     private readonly WiaScannerService _wia;
     private readonly BrotherScanClient _brother;
     private readonly ScannerAddressResolver _addresses;
@@ -126,7 +129,7 @@ public sealed class ScannerService : IScannerService
                 DpiY = request.DpiY,
                 ColorMode = request.ColorMode,
                 BitDepth = request.BitDepth,
-                FormatId = "{B96B3CAE-0728-11D3-9D7B-0000F81EF32E}",
+                FormatId = WiaJpegFormatId,
                 OutputDirectory = request.OutputDirectory,
                 Preview = false,
             });
@@ -159,7 +162,8 @@ public sealed class ScannerService : IScannerService
             };
         }
 
-        return await _wia.ScanAsync(request);
+        // A PDF page is asked for as "image/jpeg", which WIA only knows by its GUID.
+        return await _wia.ScanAsync(request.FormatId == "image/jpeg" ? request with { FormatId = WiaJpegFormatId } : request);
     }
 
     /// <summary>
