@@ -50,7 +50,8 @@ public static class PageDeskew
         var angle = FenbeTia.Scanning.PageRotation.Combine(quarterTurns, currentSkew);
         var view = FenbeTia.Scanning.BgraImage.RotateInView(pixels, width, height, angle);
         var ink = InkMask(view.Pixels, view.Width, view.Height);
-        var skew = FenbeTia.Scanning.PageSkew.SuggestSkew(ink, view.Width, view.Height);
+        // The view is already turned by the quarter turns, so none is added here.
+        var skew = FenbeTia.Scanning.PageSkew.SuggestSkew(ink, view.Width, view.Height, 0);
         if (!PageOcr.LanguageReady())
         {
             Log.Information("Reste {File} quart {Quarter}, angle affiché {Shown}° → {Skew}° (encre seule)",
