@@ -90,7 +90,7 @@ public static class PageOcr
                 using var image = Pix.LoadFromMemory(bitmap);
                 using var page = engine.Process(image, PageSegMode.OsdOnly);
                 page.DetectBestOrientation(out int rotate, out float confidence);
-                int turns = ((rotate % 360) + 360) % 360 / 90;
+                int turns = (4 - ((rotate % 360) + 360) % 360 / 90) & 3;
                 AppLog.For(nameof(PageOcr)).Information(
                     "Orientation Tesseract → quart {Turns}, confiance {Confidence}",
                     turns, confidence.ToString("0.00", CultureInfo.InvariantCulture));
