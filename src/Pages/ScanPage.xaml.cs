@@ -112,7 +112,7 @@ public sealed partial class ScanPage : Page
 
 		// The 0.1 tolerance avoids rewriting the box when it already shows the value, which would
 		// raise another change event.
-		if (Math.Abs(this.ResolutionBox.Value - dpi) > 0.1)
+		if (double.IsNaN(this.ResolutionBox.Value) || Math.Abs(this.ResolutionBox.Value - dpi) > 0.1)
 		{
 			this.ResolutionBox.Value = dpi;
 		}
@@ -173,10 +173,11 @@ public sealed partial class ScanPage : Page
 			return;
 		}
 
-		if (e.PropertyName is nameof(DocumentPage.FrameX)
+		if (e.PropertyName is nameof(DocumentPage.FrameX) or nameof(DocumentPage.FrameY)
+			or nameof(DocumentPage.FrameWidth) or nameof(DocumentPage.FrameHeight)
 			or nameof(DocumentPage.FrameTurns)
 			or nameof(DocumentPage.Zoom)
-			or nameof(DocumentPage.ImageOffsetX))
+			or nameof(DocumentPage.ImageOffsetX) or nameof(DocumentPage.ImageOffsetY))
 		{
 			this.PlaceCrop();
 		}

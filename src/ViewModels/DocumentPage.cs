@@ -65,6 +65,7 @@ public partial class DocumentPage : ObservableObject
         ImageOffsetX = Math.Clamp(ImageOffsetX + dx, -2, 2);
         ImageOffsetY = Math.Clamp(ImageOffsetY + dy, -2, 2);
         OnPropertyChanged(nameof(ImageOffsetX));
+        OnPropertyChanged(nameof(ImageOffsetY));
     }
 
     /// <summary>
@@ -112,6 +113,10 @@ public partial class DocumentPage : ObservableObject
         frameWidth = normalized.Width;
         frameHeight = normalized.Height;
         OnPropertyChanged(nameof(FrameX));
+        OnPropertyChanged(nameof(FrameY));
+        OnPropertyChanged(nameof(FrameWidth));
+        OnPropertyChanged(nameof(FrameHeight));
+        OnPropertyChanged(nameof(Frame));
     }
 
     public required string JpegPath { get; init; }

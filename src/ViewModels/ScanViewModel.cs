@@ -928,8 +928,12 @@ public partial class ScanViewModel : ObservableObject
             case nameof(DocumentPage.FrameTurns):
             case nameof(DocumentPage.QuarterTurns):
             case nameof(DocumentPage.ImageOffsetX):
+            case nameof(DocumentPage.ImageOffsetY):
             case nameof(DocumentPage.SkewDegrees):
             case nameof(DocumentPage.FrameX):
+            case nameof(DocumentPage.FrameY):
+            case nameof(DocumentPage.FrameWidth):
+            case nameof(DocumentPage.FrameHeight):
             case nameof(DocumentPage.Zoom):
                             page.SetOcr(null);
                 if (page == SelectedPage)
