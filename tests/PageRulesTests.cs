@@ -49,6 +49,16 @@ public class PageRulesTests
         Assert.Equal(-3, suggestion.Degrees, 0.1);
         var levelled = PageSkew.RotateInView(tilted, Width, Height, suggestion.Degrees);
         Assert.Equal(0, PageSkew.SuggestOrientation(levelled, Width, Height).Degrees, 0.1);
+
+        // Three lines falling 5° to the right that show only in the lower-left corner: levelled,
+        // they lie below the picture, and still count.
+        var corner = new bool[Width * Height];
+        for (var line = 0; line < 3; line++)
+            for (var x = 0; x < Width; x++)
+                if ((int)Math.Round(305 + line * 5 + (x - Width / 2) * Math.Tan(5 * Math.PI / 180)) is var y && y < Height)
+                    corner[y * Width + x] = true;
+        Assert.Equal(-5, PageSkew.SuggestCorrection(corner, Width, Height), 0.3);
+        Assert.Equal(0, PageSkew.SuggestOrientation(corner, Width, Height).Quarter);
     }
 
     [Fact]

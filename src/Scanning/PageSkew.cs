@@ -653,7 +653,7 @@ namespace FenbeTia.Scanning
         }
         static double ProjectionVariance(bool[] ink,int width,int height,double degreesClockwise)
         {
-            var horizontal=new int[height+width+4];
+            var horizontal=new int[2*(height+width)+4];
             var pad=width+2;
             double total=0;
             for(var y=0;y<height;y++)
