@@ -729,7 +729,7 @@ namespace FenbeTia.Scanning
         }
         static (double Horizontal,double Vertical) RuleScores(List<(int X,int Y)> points,int width,int height,double degreesClockwise)
         {
-            var length=height+width+8;var horizontal=new int[length];var vertical=new int[length];
+            var length=2*(height+width)+8;var horizontal=new int[length];var vertical=new int[length];
             var xOffset=width+4;var yOffset=height+4;
             foreach(var (x,y) in points){var point=MapRaw(x,y,width,height,degreesClockwise);var hBin=xOffset+(int)Math.Round(point.Y);var vBin=yOffset+(int)Math.Round(point.X);if((uint)hBin<(uint)length)horizontal[hBin]++;if((uint)vBin<(uint)length)vertical[vBin]++;}
             // A real ruled page has continuous grid lines. Paper creases, doorway/window frames
