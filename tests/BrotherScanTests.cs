@@ -15,6 +15,7 @@ public class BrotherScanTests
         ?? throw new InvalidOperationException("FENBETIA_BROTHER_HOST n'est pas défini : lancer la commande de test du README."));
 
     static readonly string Page = Path.Combine(AppContext.BaseDirectory, "data", "page-300dpi.jpg");
+    static readonly string Gray = Path.Combine(AppContext.BaseDirectory, "data", "gray-nodpi.jpg");
 
     static BrotherScanClient Client() => new(NullLogger<BrotherScanClient>.Instance);
 
@@ -78,6 +79,13 @@ public class BrotherScanTests
         Assert.StartsWith("%PDF-1.4", File.ReadAllText(result.FilePath));
         Assert.Equal(AppPaths.Preview, Path.GetDirectoryName(result.DisplayPath));
         Assert.Equal(File.ReadAllBytes(Page), File.ReadAllBytes(result.DisplayPath!));
+
+        // A JPEG that states no resolution is laid out at the 600 dpi granted, not the 1200 asked:
+        // its 50 × 40 px make 6 × 4.8 pt.
+        scanner.Dispose();
+        using var grayScanner = new BrotherScanner(Host, Gray);
+        var granted = await Client().ScanAsync(Host.ToString(), Request("application/pdf") with { DpiX = 1200, DpiY = 1200 });
+        Assert.Contains("\n6 0 0 4.8 ", File.ReadAllText(granted.FilePath));
     }
 
     [Fact]

@@ -127,7 +127,7 @@ public sealed class BrotherScanClient
             }
 
             var fileDpi = ImageHeaderDpi.TryRead(rawPath);
-            var result = await ExportIfNeededAsync(rawPath, request, fileDpi);
+            var result = await ExportIfNeededAsync(rawPath, request, fileDpi, lease);
             _logger.LogInformation("Fichier Brother écrit, dpi d'en-tête : {Dpi}", fileDpi);
             return result;
         }
@@ -144,7 +144,7 @@ public sealed class BrotherScanClient
         }
     }
 
-    private static async Task<ScanResult> ExportIfNeededAsync(string jpegPath, ScanRequest request, int? fileDpi)
+    private static async Task<ScanResult> ExportIfNeededAsync(string jpegPath, ScanRequest request, int? fileDpi, BrotherLease lease)
     {
         // Previews and non-derived formats keep the raw JPEG as both the saved file and the
         // displayed image.
@@ -164,7 +164,7 @@ public sealed class BrotherScanClient
         var exported = Path.Combine(request.OutputDirectory, ScanFileNames.Build(false, descriptor.Extension));
         try
         {
-            await ScanExporter.ExportAsync(jpegPath, exported, descriptor.Id, request.DpiX, request.DpiY);
+            await ScanExporter.ExportAsync(jpegPath, exported, descriptor.Id, lease.DpiX, lease.DpiY);
             // Le JPEG d'origine est rangé avec les aperçus.
             Directory.CreateDirectory(AppPaths.Preview);
             var coverPath = Path.Combine(AppPaths.Preview, Path.GetFileName(jpegPath));
