@@ -146,8 +146,9 @@ public sealed class WiaScannerService : IScannerService, IDisposable
                 // item's resolution, colour and format ranges reflect the selected source; on a
                 // driver that rejects the write, every source reports the same item values.
                 TrySetInt(properties, DpsHandlingSelect, source.Handling);
-                // Each pass replaces item without releasing the one from the previous source; only
-                // the last item is released in the finally block.
+                // Each pass releases the item from the previous source before fetching the next; the
+                // last item is released in the finally block.
+                ReleaseCom(item);
                 item = FirstItem(device);
                 dynamic itemProperties = item!.Properties;
 
@@ -268,7 +269,15 @@ public sealed class WiaScannerService : IScannerService, IDisposable
                 throw new InvalidOperationException("Le pilote a refusé l'acquisition à cette résolution.", error);
             }
 
-            image.SaveFile(target);
+            try
+            {
+                image.SaveFile(target);
+            }
+            finally
+            {
+                ReleaseCom(image);
+            }
+
             request.Progress?.Report(100);
 
             // The header is read back because a driver may silently store a different resolution
