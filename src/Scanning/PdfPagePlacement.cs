@@ -61,21 +61,21 @@ public static class PdfPagePlacement
     public static PdfImagePlacement Place(JpegPicture picture, PdfPageSpec page)
     {
         // A crop size of zero or less means the full image on that axis.
-        var cropX = page.CropWidth > 0 ? page.CropWidth : picture.Width;
-        var cropY = page.CropHeight > 0 ? page.CropHeight : picture.Height;
+        var cropWidth = page.CropWidth > 0 ? page.CropWidth : picture.Width;
+        var cropHeight = page.CropHeight > 0 ? page.CropHeight : picture.Height;
         var left = Math.Clamp(page.CropX, 0, Math.Max(0, picture.Width - 1));
         var top = Math.Clamp(page.CropY, 0, Math.Max(0, picture.Height - 1));
         // The crop is clamped so it never leaves the image and never drops below one pixel, which
         // also keeps the scale divisions below away from zero.
-        cropX = Math.Clamp(cropX, 1, picture.Width - left);
-        cropY = Math.Clamp(cropY, 1, picture.Height - top);
+        cropWidth = Math.Clamp(cropWidth, 1, picture.Width - left);
+        cropHeight = Math.Clamp(cropHeight, 1, picture.Height - top);
         // Negative turns are brought into 0..3, so -1 gives 3.
         var turns = ((page.QuarterTurns % 4) + 4) % 4;
         // A sheet with odd turns is landscape A4.
         var (pageWidth, pageHeight) = IsoA4.Points((turns & 1) == 1);
         var box = ContentBounds(picture, page);
-        var outputWidth = turns % 2 == 0 ? cropX : cropY;
-        var pagePixelHeight = turns % 2 == 0 ? cropY : cropX;
+        var outputWidth = turns % 2 == 0 ? cropWidth : cropHeight;
+        var pagePixelHeight = turns % 2 == 0 ? cropHeight : cropWidth;
         var pageScaleX = box.Width / outputWidth;
         var pageScaleY = box.Height / pagePixelHeight;
 
@@ -89,9 +89,9 @@ public static class PdfPagePlacement
             var cy = sourceY - top;
             var (x, y) = turns switch
             {
-                1 => (cropY - cy, cx),
-                2 => (cropX - cx, cropY - cy),
-                3 => (cy, cropX - cx),
+                1 => (cropHeight - cy, cx),
+                2 => (cropWidth - cx, cropHeight - cy),
+                3 => (cy, cropWidth - cx),
                 _ => (cx, cy)
             };
             // The page Y is flipped back, as the rotated pixel coordinates still grow downward.
@@ -124,12 +124,12 @@ public static class PdfPagePlacement
     {
         // These steps must stay the same as in Place, or the box would not match the crop that
         // Place maps.
-        var cropX = page.CropWidth > 0 ? page.CropWidth : picture.Width;
-        var cropY = page.CropHeight > 0 ? page.CropHeight : picture.Height;
+        var cropWidth = page.CropWidth > 0 ? page.CropWidth : picture.Width;
+        var cropHeight = page.CropHeight > 0 ? page.CropHeight : picture.Height;
         var left = Math.Clamp(page.CropX, 0, Math.Max(0, picture.Width - 1));
         var top = Math.Clamp(page.CropY, 0, Math.Max(0, picture.Height - 1));
-        cropX = Math.Clamp(cropX, 1, picture.Width - left);
-        cropY = Math.Clamp(cropY, 1, picture.Height - top);
+        cropWidth = Math.Clamp(cropWidth, 1, picture.Width - left);
+        cropHeight = Math.Clamp(cropHeight, 1, picture.Height - top);
 
         var dpiX = picture.DpiX ?? page.FallbackDpiX;
         var dpiY = picture.DpiY ?? page.FallbackDpiY;
@@ -151,14 +151,14 @@ public static class PdfPagePlacement
             // axis.
             var pointX = turns % 2 == 0 ? scaleX : scaleY;
             var pointY = turns % 2 == 0 ? scaleY : scaleX;
-            boxWidth = (turns % 2 == 0 ? cropX : cropY) * pointX;
-            boxHeight = (turns % 2 == 0 ? cropY : cropX) * pointY;
+            boxWidth = (turns % 2 == 0 ? cropWidth : cropHeight) * pointX;
+            boxHeight = (turns % 2 == 0 ? cropHeight : cropWidth) * pointY;
         }
         else
         {
             // DPI absent : l'image tient uniformément dans la feuille.
-            var outWidth = turns % 2 == 0 ? cropX : cropY;
-            var outHeight = turns % 2 == 0 ? cropY : cropX;
+            var outWidth = turns % 2 == 0 ? cropWidth : cropHeight;
+            var outHeight = turns % 2 == 0 ? cropHeight : cropWidth;
             // The image is scaled uniformly to fit: a 2480×3508 image on a 595×842 pt sheet gives
             // a ratio of about 0.24.
             var ratio = Math.Min(pageWidth / outWidth, pageHeight / outHeight);
@@ -182,14 +182,13 @@ public static class PdfPagePlacement
         var radians = degreesClockwise * Math.PI / 180.0;
         var cos = Math.Cos(radians);
         var sin = Math.Sin(radians);
-        const double scale = 1.0;
         var cx = raw.PageWidth / 2.0;
         var cy = raw.PageHeight / 2.0;
 
         (double X, double Y) Map(double x, double y)
         {
-            var dx = (x - cx) * scale;
-            var dy = (y - cy) * scale;
+            var dx = x - cx;
+            var dy = y - cy;
             // A standard rotation about the page centre; a positive angle turns counterclockwise
             // in the Y-up PDF space.
             return (cx + dx * cos - dy * sin, cy + dx * sin + dy * cos);
