@@ -48,14 +48,14 @@ public readonly record struct PageFrame(double X, double Y, double Width, double
     }
 
     /// <summary>The frame in PDF points, origin bottom left: x, y, width, height.</summary>
-    public (double, double, double, double) PdfRect(double pageWidth, double pageHeight) =>
+    public (double X, double Y, double Width, double Height) PdfRect(double pageWidth, double pageHeight) =>
         (X * pageWidth, (1 - Y - Height) * pageHeight, Width * pageWidth, Height * pageHeight);
 
     /// <summary>
     /// The PDF matrix (a b c d e f) that turns by quarter turns clockwise as seen on the page and
     /// scales by the zoom, about (spinX, spinY) given in sheet fractions from the top left.
     /// </summary>
-    public (double, double, double, double, double, double) PdfSpin(double pageWidth, double pageHeight,
+    public (double A, double B, double C, double D, double E, double F) PdfSpin(double pageWidth, double pageHeight,
         int turns, double zoom, double spinX, double spinY)
     {
         var scale = NormalizeZoom(zoom);

@@ -183,19 +183,19 @@ public static class PdfDocumentWriter
         if (frame is { } page)
         {
             var area = page.PdfRect(placement.PageWidth, placement.PageHeight);
-            builder.Append(Format(area.Item1)).Append(' ').Append(Format(area.Item2))
-                .Append(' ').Append(Format(area.Item3)).Append(' ')
-                .Append(Format(area.Item4)).Append(" re\nW\nn\n");
+            builder.Append(Format(area.X)).Append(' ').Append(Format(area.Y))
+                .Append(' ').Append(Format(area.Width)).Append(' ')
+                .Append(Format(area.Height)).Append(" re\nW\nn\n");
 
-            var spinX = double.IsNaN(anchorX) ? page.Center.Item1 : anchorX;
-            var spinY = double.IsNaN(anchorY) ? page.Center.Item2 : anchorY;
+            var spinX = double.IsNaN(anchorX) ? page.Center.X : anchorX;
+            var spinY = double.IsNaN(anchorY) ? page.Center.Y : anchorY;
             var matrix = page.PdfSpin(placement.PageWidth, placement.PageHeight,
                 turns, zoom, spinX, spinY);
-            builder.Append(Format(matrix.Item1)).Append(' ').Append(Format(matrix.Item2))
-                .Append(' ').Append(Format(matrix.Item3)).Append(' ')
-                .Append(Format(matrix.Item4)).Append(' ')
-                .Append(Format(matrix.Item5 + shiftX)).Append(' ')
-                .Append(Format(matrix.Item6 + shiftY)).Append(" cm\n");
+            builder.Append(Format(matrix.A)).Append(' ').Append(Format(matrix.B))
+                .Append(' ').Append(Format(matrix.C)).Append(' ')
+                .Append(Format(matrix.D)).Append(' ')
+                .Append(Format(matrix.E + shiftX)).Append(' ')
+                .Append(Format(matrix.F + shiftY)).Append(" cm\n");
         }
         else
         {
