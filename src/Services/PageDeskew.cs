@@ -14,8 +14,8 @@ public static class PageDeskew
         if (PageOcr.LanguageReady() && await SuggestByOcrAsync(path) is { } suggestion)
         {
             Log.Information("Orientation OCR {File} → quart {Quarter}, inclinaison {Skew}°",
-                file, suggestion.Item1,
-                suggestion.Item2.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture));
+                file, suggestion.Turns,
+                suggestion.Skew.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture));
             return suggestion;
         }
 
@@ -98,7 +98,7 @@ public static class PageDeskew
 
     // L'orientation se lit dans le texte : sens droit reconnu d'emblée ou, à défaut,
     // le sens dont les mots lus ont la meilleure confiance cumulée.
-    private static async Task<(int, double)?> SuggestByOcrAsync(string path)
+    private static async Task<(int Turns, double Skew)?> SuggestByOcrAsync(string path)
     {
         var (pixels, decodeWidth, decodeHeight) = await DecodePreviewAsync(path);
 
@@ -107,15 +107,15 @@ public static class PageDeskew
         var bestScore = 0d;
         // When the upright read succeeds, its turn count is kept and only that one orientation is
         // read again; otherwise it is overwritten by the loop's winner.
-        var bestTurns = upright?.Item1 ?? 0;
-        (byte[], int, int) best = default;
+        var bestTurns = upright?.Turns ?? 0;
+        (byte[] Pixels, int Width, int Height) best = default;
         IReadOnlyList<PageOcr.PixelWord> bestWords = System.Array.Empty<PageOcr.PixelWord>();
         if (upright is null)
         {
             for (var turn = 0; turn < 4; turn++)
             {
                 var oriented = PagePreview.Orient(pixels, decodeWidth, decodeHeight, turn, 0d);
-                var score = await Task.Run(() => PageOcr.ScoreWords(oriented.Item1, oriented.Item2, oriented.Item3));
+                var score = await Task.Run(() => PageOcr.ScoreWords(oriented.Pixels, oriented.Width, oriented.Height));
                 // Strictly greater: on a tie the earlier turn wins, so zero turns is preferred
                 // over the others.
                 if (score.ConfidenceSum <= bestScore) continue;
@@ -128,39 +128,39 @@ public static class PageDeskew
         else
         {
             best = PagePreview.Orient(pixels, decodeWidth, decodeHeight, bestTurns, 0d);
-            bestWords = await Task.Run(() => PageOcr.ReadWords(best.Item1, best.Item2, best.Item3));
+            bestWords = await Task.Run(() => PageOcr.ReadWords(best.Pixels, best.Width, best.Height));
             // On the upright path the word count stands in for the score; it is only used by the
             // check below, which ignores it on that path.
             bestScore = bestWords.Count;
         }
         // Without the upright shortcut and under ten confidence points, no OCR suggestion is given
-        // and the caller falls back to ink. best.Item1 stays null only when no turn beat a score
+        // and the caller falls back to ink. best.Pixels stays null only when no turn beat a score
         // of zero.
-        if ((upright is null && bestScore < 10d) || best.Item1 == null) return null;
+        if ((upright is null && bestScore < 10d) || best.Pixels == null) return null;
 
         // Inclinaison mesurée sur ce sens — filets longs d'abord, lignes de mots ensuite.
-        var ink = InkMask(best.Item1, best.Item2, best.Item3);
+        var ink = InkMask(best.Pixels, best.Width, best.Height);
 
         // Long rules are tried first. The word baselines are only used when no rule correction is
         // returned.
-        var rules = FenbeTia.Scanning.PageSkew.LongRuleCorrection(ink, best.Item2, best.Item3);
+        var rules = FenbeTia.Scanning.PageSkew.LongRuleCorrection(ink, best.Width, best.Height);
         double combined;
         if (rules is { } ruled)
         {
             // Seconde passe sur l'image redressée : son petit reste s'ajoute à la correction.
-            var turned = FenbeTia.Scanning.BgraImage.RotateInView(best.Item1, best.Item2, best.Item3, ruled);
+            var turned = FenbeTia.Scanning.BgraImage.RotateInView(best.Pixels, best.Width, best.Height, ruled);
             var second = FenbeTia.Scanning.PageSkew.LongRuleCorrection(
                 InkMask(turned.Pixels, turned.Width, turned.Height), turned.Width, turned.Height);
             // The second pass measures what is left after rotating by the first correction, so
             // both values are in degrees on the same view.
             combined = FenbeTia.Scanning.PageSkew.AddSmallRemainder(ruled, second);
         }
-        else if (FenbeTia.Scanning.PageSkew.BaselineCorrection(ink, best.Item2, best.Item3,
+        else if (FenbeTia.Scanning.PageSkew.BaselineCorrection(ink, best.Width, best.Height,
                     ToWords(bestWords)) is { } textRemainder)
         {
             // Lignes de mots : la page est redressée, relue, et le reste mesuré sur
             // les nouvelles lignes s'ajoute à la première correction.
-            var turned = FenbeTia.Scanning.BgraImage.RotateInView(best.Item1, best.Item2, best.Item3, textRemainder);
+            var turned = FenbeTia.Scanning.BgraImage.RotateInView(best.Pixels, best.Width, best.Height, textRemainder);
             // The words are read again on the rotated image, because the first boxes no longer
             // line up with the rotated pixels.
             var turnedWords = await Task.Run(() => PageOcr.ReadWords(turned.Pixels, turned.Width, turned.Height));
@@ -171,13 +171,12 @@ public static class PageDeskew
         }
         else
         {
-            combined = TextAngleInBoxes(best.Item1, best.Item2, best.Item3, bestWords, lockFormat: false);
+            combined = TextAngleInBoxes(best.Pixels, best.Width, best.Height, bestWords, lockFormat: false);
         }
 
-        var angle = combined;
         // L'angle doit rester dans |θ| ≤ 45°.
-        if (Math.Abs(angle) > 45d) angle = 0d;
-        return (bestTurns, angle);
+        if (Math.Abs(combined) > 45d) combined = 0d;
+        return (bestTurns, combined);
     }
 
     private static IReadOnlyList<FenbeTia.Scanning.PageSkew.TextWord> ToWords(

@@ -129,16 +129,16 @@ public static class PageOcr
 
         // Trop peu de mots : on essaie les autres quarts de tour sur les mêmes
         // pixels et on garde la lecture qui trouve le plus de mots.
-        var best2 = (Turns: 0, Page: best);
+        var bestRead = (Turns: 0, Page: best);
         foreach (int turns in new[] { 1, 3, 2 })
         {
             var picture = PagePreview.Orient(pixels, width, height, turns);
             OcrPage page = ToPage(Recognize(picture.Pixels,
                 picture.Width, picture.Height, PageSegMode.Auto));
-            if (page.Boxes.Count > best2.Page.Boxes.Count)
-                best2 = (turns, page);
+            if (page.Boxes.Count > bestRead.Page.Boxes.Count)
+                bestRead = (turns, page);
         }
-        return best2;
+        return bestRead;
     }
 
     private static OcrPage ToPage(
@@ -309,8 +309,7 @@ public static class PageOcr
         log.Information("Tesseract page {File} — jpeg {W}x{H}, quart {Quarter}, skew {Skew}°",
             Path.GetFileName(page.JpegPath), picture.Width, picture.Height,
             page.QuarterTurns, page.SkewDegrees.ToString("0.00", CultureInfo.InvariantCulture));
-        var readable = await VisiblePixelsAsync(page, picture);
-        (byte[] pixels, int width, int height) = readable;
+        var (pixels, width, height) = await VisiblePixelsAsync(page, picture);
         log.Information("Tesseract bitmap {Width}x{Height} prêt", width, height);
         var (turns, read) = await Task.Run(() => ReadBest(pixels, width, height));
         if (turns != 0)
