@@ -152,7 +152,7 @@ namespace FenbeTia.Scanning
             if(ruled_is_confident)return ruled.Degrees;
             var text=textDegrees;
             while(text>MaxFineDegrees)text-=90;
-            while(text<-45)text+=90;
+            while(text<-MaxFineDegrees)text+=90;
             return Math.Abs(text)<44.8?text:0;
         }
         /// <summary>
@@ -219,7 +219,7 @@ namespace FenbeTia.Scanning
                 var det=count*sum_xx-sum_x*sum_x;
                 if(det<1)continue;
                 var fitted_slope=(count*sum_xy-sum_x*sum_y)/det;
-                fitted.Add(((Math.Atan(fitted_slope)*180/Math.PI,best_length)));
+                fitted.Add((Math.Atan(fitted_slope)*180/Math.PI,best_length));
             }
             if(fitted.Count<2)return null;
             var longest=fitted.Max(line=>line.Length);
@@ -261,11 +261,11 @@ namespace FenbeTia.Scanning
                 List<(double Center,double Baseline,double Length,double MiddleY,double MiddleHeight)>? row=null;
                 foreach(var candidate in rows)
                 {
-                    var min=candidate.Average(item=>item.MiddleY);
-                    var avg=candidate.Average(item=>item.MiddleHeight);
+                    var meanMiddle=candidate.Average(item=>item.MiddleY);
+                    var meanHeight=candidate.Average(item=>item.MiddleHeight);
                     // A word joins the first row whose mean middle line is within 0.55 of that
                     // row's mean word height.
-                    if(Math.Abs(line.MiddleY-min)<=avg*.55){row=candidate;break;}
+                    if(Math.Abs(line.MiddleY-meanMiddle)<=meanHeight*.55){row=candidate;break;}
                 }
                 if(row==null){row=new();rows.Add(row);}
                 row.Add(line);
@@ -770,7 +770,7 @@ namespace FenbeTia.Scanning
             // Searches ±0.2 degrees around the coarse peak in 0.005 degree steps.
             for(var step=-40;step<=40;step++)
             {
-                var degrees=peak.Degrees+step*.005;if(degrees<-45||degrees>MaxFineDegrees)continue;
+                var degrees=peak.Degrees+step*.005;if(degrees<-MaxFineDegrees||degrees>MaxFineDegrees)continue;
                 var scores=RuleScores(points,width,height,degrees);var score=horizontal?scores.Horizontal:scores.Vertical;
                 if(score>bestScore||(score==bestScore&&Math.Abs(degrees)<Math.Abs(bestDegrees))){bestScore=score;bestDegrees=degrees;}
             }

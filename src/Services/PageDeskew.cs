@@ -25,7 +25,7 @@ public static class PageDeskew
         var ruled = FenbeTia.Scanning.PageSkew.MeasureRules(ink, width, height);
         var merged = FenbeTia.Scanning.PageSkew.Merge(skew, ruled);
         // A merged angle beyond ±45° would amount to another quarter turn, so it is not used.
-        if (Math.Abs(merged) > 45d)
+        if (Math.Abs(merged) > FenbeTia.Scanning.PageSkew.MaxFineDegrees)
         {
             // Accord hors de ±45° : pas fiable, l'inclinaison de l'encre seule fait foi.
             merged = skew;
@@ -63,7 +63,7 @@ public static class PageDeskew
         // A reading within 0.25° of ±45° (for example 44.8°) is treated as stuck at the limit and
         // discarded.
         if (reading is not { } fromReading ||
-            Math.Abs(Math.Abs(fromReading) - 45d) <= 0.25)
+            Math.Abs(Math.Abs(fromReading) - FenbeTia.Scanning.PageSkew.MaxFineDegrees) <= 0.25)
         {
             // Lecture absente ou collée à la butée de ±45° : la mesure des filets fait foi.
             Log.Information("Reste {File} quart {Quarter}, angle affiché {Shown}° → {Skew}° " +
@@ -175,7 +175,7 @@ public static class PageDeskew
         }
 
         // L'angle doit rester dans |θ| ≤ 45°.
-        if (Math.Abs(combined) > 45d) combined = 0d;
+        if (Math.Abs(combined) > FenbeTia.Scanning.PageSkew.MaxFineDegrees) combined = 0d;
         return (bestTurns, combined);
     }
 

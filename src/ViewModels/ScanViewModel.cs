@@ -560,11 +560,11 @@ public partial class ScanViewModel : ObservableObject
             // Angles beyond ±45° are treated as an unreliable skew reading, since quarter turns
             // already cover large rotations. For example, angle 1.3 is kept as 1.3, while 60
             // becomes 0.
-            var fine = Math.Abs(angle) > 45 ? 0.0 : angle;
+            var fine = Math.Abs(angle) > PageSkew.MaxFineDegrees ? 0.0 : angle;
             var landscape = (quarter & 1) == 1;
             // A change under 0.01° counts as the same angle, so a repeated click reports "already
             // upright" rather than rewriting the page.
-            if (quarter == (page.QuarterTurns & 3) && Math.Abs(fine - page.SkewDegrees) < 0.01)
+            if (quarter == (page.QuarterTurns & 3) && Math.Abs(fine - page.SkewDegrees) < PageSkew.PixelDegrees)
             {
                 Status = "Le texte est déjà à l'endroit.";
                 _logger.LogInformation("Redresser inchangé (quart {Quarter}, inclinaison {Skew}°)", quarter, fine);
@@ -692,8 +692,8 @@ public partial class ScanViewModel : ObservableObject
                 return;
             }
             var quarter = turns & 3;
-            var fine = Math.Abs(angle) > 45 ? 0.0 : angle;
-            if (quarter == (page.QuarterTurns & 3) && Math.Abs(fine - page.SkewDegrees) < 0.01)
+            var fine = Math.Abs(angle) > PageSkew.MaxFineDegrees ? 0.0 : angle;
+            if (quarter == (page.QuarterTurns & 3) && Math.Abs(fine - page.SkewDegrees) < PageSkew.PixelDegrees)
             {
                 _logger.LogInformation("Orientation auto inchangée (quart {Quarter}, inclinaison {Skew}°)", quarter, fine);
                 return;
