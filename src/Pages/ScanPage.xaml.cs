@@ -328,11 +328,11 @@ public sealed partial class ScanPage : Page
 
 		// The page box is the stage size times the view zoom; the host never gets smaller than the
 		// stage, so below zoom 1 the box stays centred inside it.
-		var shown = width * _viewZoom;
+		var shownWidth = width * _viewZoom;
 		var shownHeight = height * _viewZoom;
-		this.PageHost.Width = Math.Max(width, shown);
+		this.PageHost.Width = Math.Max(width, shownWidth);
 		this.PageHost.Height = Math.Max(height, shownHeight);
-		this.PageBox.Width = shown;
+		this.PageBox.Width = shownWidth;
 		this.PageBox.Height = shownHeight;
 	}
 
@@ -410,8 +410,8 @@ public sealed partial class ScanPage : Page
 			// Ticks every 10 degrees are longest, every 5 degrees medium, others short; all end at
 			// y 42 on the 46-high canvas.
 			var major = mark % 10 == 0;
-			var tenth = mark % 5 == 0;
-			var top = major ? 28.0 : (tenth ? 18.0 : 9.0);
+			var medium = mark % 5 == 0;
+			var top = major ? 28.0 : (medium ? 18.0 : 9.0);
 			this.AngleWheel.Children.Add(new Line
 			{
 				X1 = x,
@@ -526,7 +526,7 @@ public sealed partial class ScanPage : Page
 		var longSide = odd ? page.PixelHeight : page.PixelWidth;
 		// Scale from image pixels to sheet units, taken from the side that lies along the sheet
 		// width after odd quarter turns.
-		_displayScale = (double)sheet.W / Math.Max(1, longSide);
+		_displayScale = sheet.W / Math.Max(1, longSide);
 
 		this.Sheet.Width = sheet.W;
 		this.Sheet.Height = sheet.H;
@@ -613,13 +613,11 @@ public sealed partial class ScanPage : Page
 		this.ZoomHost.Visibility = Visibility.Visible;
 		this.ZoomHost.Width = displayWidth;
 		this.ZoomHost.Height = displayHeight;
-		var normalizedWidth = frame.Width;
-		var normalizedHeight = frame.Height;
 		var clip = new Windows.Foundation.Rect(
 			frame.X * displayWidth,
 			frame.Y * displayHeight,
-			normalizedWidth * displayWidth,
-			normalizedHeight * displayHeight);
+			frame.Width * displayWidth,
+			frame.Height * displayHeight);
 		this.ZoomHost.Clip = new RectangleGeometry { Rect = clip };
 		var scale = frame.ContentScale(displayWidth, displayHeight, page.FrameTurns, page.Zoom);
 		var anchor = page.ContentAnchor;

@@ -688,12 +688,11 @@ public sealed class WiaScannerService : IScannerService, IDisposable
     /// </summary>
     private static dynamic? FindProperty(dynamic propertyBag, int propertyId)
     {
-        dynamic properties = propertyBag;
-        int count = (int)properties.Count;
+        int count = (int)propertyBag.Count;
 
         for (int i = 1; i <= count; i++)
         {
-            dynamic property = properties[i];
+            dynamic property = propertyBag[i];
 
             if ((int)property.PropertyID == propertyId)
             {

@@ -213,14 +213,14 @@ public partial class ScanViewModel : ObservableObject
 		{
 			return;
 		}
-        var hx = ActiveHorizontal(SelectedSource);
-        var vy = ActiveVertical(SelectedSource);
+        var horizontal = ActiveHorizontal(SelectedSource);
+        var vertical = ActiveVertical(SelectedSource);
         // Writing SelectedDpi would otherwise run OnSelectedDpiChanged, which re-pairs X with a
         // snapped copy of itself; here X and Y each take their own maximum.
         _suppressDpiSync = true;
-        SelectedDpi = hx.Maximum;
+        SelectedDpi = horizontal.Maximum;
         _suppressDpiSync = false;
-        ApplyPair(SelectedSource, hx.Maximum, vy.Maximum);
+        ApplyPair(SelectedSource, horizontal.Maximum, vertical.Maximum);
         _settings.LastDpiX = _dpiX;
         _settings.LastDpiY = _dpiY;
         UpdateSummaries(SelectedSource);
