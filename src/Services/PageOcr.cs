@@ -34,9 +34,9 @@ public static class PageOcr
         PdfPageSpec page, JpegPicture picture)
     {
         int longEdge = Math.Max(picture.Width, picture.Height);
-        double preview = (double)Math.Min(MaxEdge, longEdge) / longEdge;
-        int width = Math.Max(1, (int)Math.Round(picture.Width * preview));
-        int height = Math.Max(1, (int)Math.Round(picture.Height * preview));
+        double previewScale = (double)Math.Min(MaxEdge, longEdge) / longEdge;
+        int width = Math.Max(1, (int)Math.Round(picture.Width * previewScale));
+        int height = Math.Max(1, (int)Math.Round(picture.Height * previewScale));
         await using var stream = File.OpenRead(page.JpegPath);
         using IRandomAccessStream image = stream.AsRandomAccessStream();
         BitmapDecoder decoder = await BitmapDecoder.CreateAsync(image);
